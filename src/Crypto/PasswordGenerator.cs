@@ -54,7 +54,8 @@ public class PasswordGenerator
         var generated = result.ToString();
         
         // Ensure password meets requirements
-        if (!MeetsRequirements(generated, options))
+        // A custom charset replaces the built classes outright, so only the built charset is checked.
+        if (string.IsNullOrEmpty(options.CustomCharset) && !MeetsRequirements(generated, options))
             return Generate(options); // Retry if requirements not met
 
         return generated;

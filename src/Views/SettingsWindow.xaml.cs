@@ -23,8 +23,8 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// Categories with these exact names cannot be deleted.
     /// </summary>
-    private static readonly string[] DefaultCategoryNames = { "General", "Social", "Work", "Finance", "Shopping", "Entertainment", "Other" };
-    private static readonly string[] AvailableColors = {
+    internal static readonly string[] DefaultCategoryNames = { "General", "Social", "Work", "Finance", "Shopping", "Entertainment", "Other" };
+    internal static readonly string[] AvailableColors = {
         "#8b949e", "#f472b6", "#60a5fa", "#4ade80", "#fbbf24", 
         "#22d3ee", "#a78bfa", "#fb7185", "#34d399", "#f97316",
         "#e879f9", "#2dd4bf"
