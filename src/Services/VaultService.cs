@@ -108,8 +108,9 @@ public class VaultService : IDisposable
             var encryptedVault = LoadEncryptedVault();
             
             // Uses the parameters stored in the file rather than the current defaults, so vaults
-            // created with other settings still open.
-            _derivedKey = _crypto.DeriveKey(
+            // created with other settings still open. The key replaces _derivedKey only once it
+            // has decrypted the file, so a wrong password leaves an unlocked vault as it was.
+            var derivedKey = _crypto.DeriveKey(
                 masterPassword, 
                 encryptedVault.Salt,
                 encryptedVault.Argon2Iterations,
@@ -118,12 +119,13 @@ public class VaultService : IDisposable
 
             var decryptedData = _crypto.Decrypt(
                 encryptedVault.EncryptedData,
-                _derivedKey,
+                derivedKey,
                 encryptedVault.Nonce,
                 encryptedVault.Tag);
 
             var json = System.Text.Encoding.UTF8.GetString(decryptedData);
             _vault = JsonSerializer.Deserialize<Vault>(json);
+            _derivedKey = derivedKey;
             
             // Store recovery data
             _currentRecoverySalt = encryptedVault.RecoverySalt;
@@ -174,26 +176,27 @@ public class VaultService : IDisposable
             if (!encryptedVault.HasRecoveryKey)
                 throw new InvalidOperationException("This vault does not have a recovery key");
 
-            _derivedKey = _recovery.DecryptMasterKey(
+            var masterKey = _recovery.DecryptMasterKey(
                 recoveryKey,
                 encryptedVault.RecoverySalt,
                 encryptedVault.RecoveryNonce,
                 encryptedVault.EncryptedMasterKey,
                 encryptedVault.RecoveryTag);
 
-            // A null result is treated as a wrong recovery key.
-            if (_derivedKey == null)
+            // A null result is treated as a wrong recovery key, and leaves _derivedKey as it was.
+            if (masterKey == null)
                 return false;
 
             // Now decrypt the vault with the recovered master key
             var decryptedData = _crypto.Decrypt(
                 encryptedVault.EncryptedData,
-                _derivedKey,
+                masterKey,
                 encryptedVault.Nonce,
                 encryptedVault.Tag);
 
             var json = System.Text.Encoding.UTF8.GetString(decryptedData);
             _vault = JsonSerializer.Deserialize<Vault>(json);
+            _derivedKey = masterKey;
             
             _currentRecoverySalt = encryptedVault.RecoverySalt;
             _currentRecoveryNonce = encryptedVault.RecoveryNonce;
@@ -255,8 +258,9 @@ public class VaultService : IDisposable
 
     /// <summary>
     /// Change the master password for the vault.
+    /// Like the one-argument form, generates a new recovery key and returns it.
     /// </summary>
-    public void ChangeMasterPassword(string currentPassword, string newPassword)
+    public string ChangeMasterPassword(string currentPassword, string newPassword)
     {
         // This overload proves the current password by decrypting the stored data with a key
         // derived from it, not by comparing strings.
@@ -291,8 +295,14 @@ public class VaultService : IDisposable
             _crypto.SecureClear(_derivedKey);
             
         _derivedKey = DeriveKeyFromPassword(newPassword, out var newSalt);
+        // The old recovery data wraps the old key, so it is replaced by a new recovery key.
+        var recoveryKey = _recovery.GenerateRecoveryKey();
+        (_currentRecoverySalt, _currentRecoveryNonce, _currentEncryptedMasterKey, _currentRecoveryTag) =
+            _recovery.EncryptMasterKey(_derivedKey, recoveryKey);
         SaveVault(newSalt);
         UpdateActivity();
+
+        return recoveryKey;
     }
 
     /// <summary>
@@ -456,10 +466,19 @@ public class VaultService : IDisposable
     {
         EnsureUnlocked();
 
-        var lines = File.ReadAllLines(filePath);
+        // A quoted field may hold a line break, as EscapeCsv writes it: while a line leaves a quote
+        // open (an odd count so far), the next physical line belongs to the same row.
+        var lines = new List<string>();
+        foreach (var line in File.ReadAllLines(filePath))
+        {
+            if (lines.Count > 0 && lines[^1].Count(c => c == '"') % 2 == 1)
+                lines[^1] += "\n" + line;
+            else
+                lines.Add(line);
+        }
         // The first line is always treated as a header. An empty or header-only file imports
         // nothing.
-        if (lines.Length < 2) return 0;
+        if (lines.Count < 2) return 0;
 
         int imported = 0;
         foreach (var line in lines.Skip(1)) // Skip header
@@ -493,7 +512,7 @@ public class VaultService : IDisposable
         return _crypto.DeriveKey(password, salt);
     }
 
-    private void SaveVault(byte[] salt)
+    private void SaveVault(byte[] salt, EncryptedVault? stored = null)
     {
         // The inner vault JSON is compact because only its ciphertext is stored. The outer
         // envelope is indented.
@@ -517,6 +536,11 @@ public class VaultService : IDisposable
             EncryptedMasterKey = _currentEncryptedMasterKey ?? Array.Empty<byte>(),
             RecoveryTag = _currentRecoveryTag ?? Array.Empty<byte>()
         };
+        // A new key takes DeriveKey's defaults, which the envelope's defaults match. The key of a
+        // stored file was derived with that file's Argon2 values, so they are carried over.
+        if (stored != null)
+            (encryptedVault.Argon2Iterations, encryptedVault.Argon2MemorySize, encryptedVault.Argon2Parallelism) =
+                (stored.Argon2Iterations, stored.Argon2MemorySize, stored.Argon2Parallelism);
 
         var vaultJson = JsonSerializer.Serialize(encryptedVault, new JsonSerializerOptions { WriteIndented = true });
         var directory = Path.GetDirectoryName(_vaultPath);
@@ -529,10 +553,10 @@ public class VaultService : IDisposable
 
     private void SaveCurrentVault()
     {
-        // Reads the salt back from disk so the stored salt stays paired with _derivedKey. This
-        // requires the vault file to exist.
+        // Reads the salt and Argon2 values back from disk so they stay paired with _derivedKey.
+        // This requires the vault file to exist.
         var encryptedVault = LoadEncryptedVault();
-        SaveVault(encryptedVault.Salt);
+        SaveVault(encryptedVault.Salt, encryptedVault);
     }
 
     private EncryptedVault LoadEncryptedVault()
@@ -573,8 +597,8 @@ public class VaultService : IDisposable
     }
 
     /// <summary>
-    /// Parses one physical line. A doubled quote inside quotes yields one quote, and a trailing
-    /// comma yields a final empty field: x,"a,b", gives [x, a,b, ""].
+    /// Parses one row, which may span physical lines. A doubled quote inside quotes yields one
+    /// quote, and a trailing comma yields a final empty field: x,"a,b", gives [x, a,b, ""].
     /// </summary>
     private string[] ParseCsvLine(string line)
     {

@@ -1,3 +1,6 @@
+using System.Text.Json;
+using PasswordManager.Crypto;
+using PasswordManager.Models;
 using PasswordManager.Services;
 
 namespace PasswordManager.Tests;
@@ -62,6 +65,35 @@ public class VaultServiceTests : IDisposable
         Assert.True(reopened.RecoverWithKey(newRecoveryKey));
         Assert.True(reopened.Unlock("new password 1"));
         Assert.Single(reopened.GetAllEntries());
+
+        var latestRecoveryKey = reopened.ChangeMasterPassword("new password 1", "new password 2");
+        using var last = new VaultService(VaultPath);
+        Assert.True(last.RecoverWithKey(latestRecoveryKey));
+    }
+
+    [Fact]
+    public void VaultWithOtherArgon2ValuesStillOpensAfterAWrongPasswordAndASave()
+    {
+        var crypto = new CryptoService();
+        var (salt, nonce) = (crypto.GenerateSalt(), crypto.GenerateNonce());
+        var key = crypto.DeriveKey(Password, salt, 1, 1024, 1);
+        var (data, tag) = crypto.Encrypt(JsonSerializer.SerializeToUtf8Bytes(new Vault()), key, nonce);
+        File.WriteAllText(VaultPath, JsonSerializer.Serialize(new EncryptedVault
+        {
+            Salt = salt, Nonce = nonce, EncryptedData = data, Tag = tag,
+            Argon2Iterations = 1, Argon2MemorySize = 1024, Argon2Parallelism = 1
+        }));
+
+        using (var vault = new VaultService(VaultPath))
+        {
+            Assert.True(vault.Unlock(Password));
+            Assert.False(vault.Unlock("wrong password"));
+            vault.AddEntry("Mail", "me", "secret");
+        }
+
+        using var reopened = new VaultService(VaultPath);
+        Assert.True(reopened.Unlock(Password));
+        Assert.Single(reopened.GetAllEntries());
     }
 
     [Fact]
@@ -105,7 +137,7 @@ public class VaultServiceTests : IDisposable
     public void CsvExportImportsIntoAnotherVault()
     {
         using var vault = CreateVault().vault;
-        vault.AddEntry("Shop, online", "me", "pa\"ss,word", "https://shop.example", "note", "Shopping");
+        vault.AddEntry("Shop, online", "me", "pa\"ss,word", "https://shop.example", "line one\nline two", "Shopping");
         var csv = Path.Combine(_directory, "export.csv");
         vault.ExportToCsv(csv);
 
@@ -113,7 +145,7 @@ public class VaultServiceTests : IDisposable
         other.CreateVault(Password);
         Assert.Equal(1, other.ImportFromCsv(csv));
         var imported = Assert.Single(other.GetAllEntries());
-        Assert.Equal(("Shop, online", "pa\"ss,word", "https://shop.example", "Shopping"),
-            (imported.Title, imported.Password, imported.Url, imported.Category));
+        Assert.Equal(("Shop, online", "pa\"ss,word", "https://shop.example", "line one\nline two", "Shopping"),
+            (imported.Title, imported.Password, imported.Url, imported.Notes, imported.Category));
     }
 }
