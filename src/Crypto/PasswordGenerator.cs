@@ -54,8 +54,10 @@ public class PasswordGenerator
         var generated = result.ToString();
         
         // Ensure password meets requirements
-        // A custom charset replaces the built classes outright, so only the built charset is checked.
-        if (string.IsNullOrEmpty(options.CustomCharset) && !MeetsRequirements(generated, options))
+        // A custom charset replaces the built classes outright, so only the built charset is checked,
+        // and only when the length can hold one character of each chosen class.
+        var classCount = new[] { options.IncludeLowercase, options.IncludeUppercase, options.IncludeDigits, options.IncludeSpecial }.Count(included => included);
+        if (string.IsNullOrEmpty(options.CustomCharset) && options.Length >= classCount && !MeetsRequirements(generated, options))
             return Generate(options); // Retry if requirements not met
 
         return generated;

@@ -16,6 +16,7 @@ public class PasswordGeneratorTests
         Assert.Contains(password, char.IsUpper);
         Assert.Contains(password, char.IsDigit);
         Assert.Contains(password, c => !char.IsLetterOrDigit(c));
+        Assert.Equal(2, _generator.Generate(new PasswordOptions { Length = 2 }).Length);
     }
 
     [Fact]
