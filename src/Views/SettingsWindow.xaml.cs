@@ -165,7 +165,7 @@ public partial class SettingsWindow : Window
             Name = name,
             ColorHex = _newCategoryColor,
             Color = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_newCategoryColor)),
-            CanDelete = true
+            CanDelete = !DefaultCategoryNames.Contains(name)
         });
 
         NewCategoryName.Clear();
@@ -192,6 +192,7 @@ public partial class SettingsWindow : Window
                     return;
                 }
                 item.Name = newName;
+                item.CanDelete = !DefaultCategoryNames.Contains(newName);
                 _categories[index] = item;
                 // CategoryItem raises no change notifications, so the list is rebound to make the
                 // templates read the new Name again. The same applies after a colour change.
