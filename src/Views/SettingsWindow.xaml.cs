@@ -180,8 +180,9 @@ public partial class SettingsWindow : Window
             if (index < 0) return;
 
             var newName = ShowInputDialog("Edit category", "Enter new name:", item.Name);
-            // A null result (Cancel, Escape-less close), an empty name or an unchanged name does
-            // nothing. The new name is used as typed, without the trimming AddNewCategory applies.
+            // A null result (Cancel, or a close without OK), an empty name or an unchanged name
+            // does nothing. The new name is used as typed, without the trimming AddNewCategory
+            // applies.
             if (!string.IsNullOrEmpty(newName) && newName != item.Name)
             {
                 // The item itself is excluded, so a case-only rename such as "work" to "Work" is
@@ -241,9 +242,8 @@ public partial class SettingsWindow : Window
 
         foreach (var color in AvailableColors)
         {
-            var c = color;
-            var btn = CreateColorButton(c, () => {
-                selectedColor = c;
+            var btn = CreateColorButton(color, () => {
+                selectedColor = color;
                 // Setting DialogResult closes the picker and makes ShowDialog return true.
                 colorWindow.DialogResult = true;
             });
@@ -268,9 +268,8 @@ public partial class SettingsWindow : Window
 
         foreach (var color in AvailableColors)
         {
-            var c = color;
-            var btn = CreateColorButton(c, () => {
-                selectedColor = c;
+            var btn = CreateColorButton(color, () => {
+                selectedColor = color;
                 colorWindow.DialogResult = true;
             });
             ((WrapPanel)((Border)colorWindow.Content).Child).Children.Add(btn);
