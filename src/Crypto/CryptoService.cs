@@ -20,12 +20,12 @@ public class CryptoService
     private const int TagSize = 16;
     
     // Argon2id parameters
-    private const int Argon2Iterations = 4;
+    internal const int Argon2Iterations = 4;
     /// <summary>
     /// Konscious takes MemorySize in KiB, so 65536 means 64 MiB per derivation.
     /// </summary>
-    private const int Argon2MemorySize = 65536; // 64 MB
-    private const int Argon2Parallelism = 2;
+    internal const int Argon2MemorySize = 65536; // 64 MB
+    internal const int Argon2Parallelism = 2;
 
     public byte[] GenerateSalt()
     {

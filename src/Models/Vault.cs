@@ -1,3 +1,5 @@
+using PasswordManager.Crypto;
+
 namespace PasswordManager.Models;
 
 /// <summary>
@@ -25,9 +27,9 @@ public class EncryptedVault
     public byte[] Tag { get; set; } = Array.Empty<byte>();
     
     // Argon2 parameters encoded in vault
-    public int Argon2Iterations { get; set; } = 4;
-    public int Argon2MemorySize { get; set; } = 65536;
-    public int Argon2Parallelism { get; set; } = 2;
+    public int Argon2Iterations { get; set; } = CryptoService.Argon2Iterations;
+    public int Argon2MemorySize { get; set; } = CryptoService.Argon2MemorySize;
+    public int Argon2Parallelism { get; set; } = CryptoService.Argon2Parallelism;
     
     // Recovery key support - the derived master key encrypted with the recovery key
     public byte[] RecoverySalt { get; set; } = Array.Empty<byte>();
